@@ -28,9 +28,9 @@ namespace MelriDor
             InitializeComponent();
             RefreshLocalizedActions();
             ModelChoices.ItemsSource = DriveModelCatalog.All;
-            // An undefined value highlights the ObViar7 entry, but ResultModel still takes the raw
+            // An undefined value highlights the Induction entry, but ResultModel still takes the raw
             // value, so cancelling returns exactly what the caller passed.
-            ModelChoices.SelectedItem = DriveModelCatalog.Get(Enum.IsDefined(selected) ? selected : DriveModel.ObViar7);
+            ModelChoices.SelectedItem = DriveModelCatalog.Get(Enum.IsDefined(selected) ? selected : DriveModel.Induction);
             ResultModel = selected;
             Loaded += Panel_Loaded;
             Unloaded += Panel_Unloaded;

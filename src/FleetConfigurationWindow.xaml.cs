@@ -434,10 +434,10 @@ public partial class FleetConfigurationWindow : InlinePanel, INotifyPropertyChan
         DriveConfigurationRow? target = Rows.FirstOrDefault(row =>
             !row.Enabled && FleetConfiguration.IsUnusedDefaultPlaceholder(definitions[Rows.IndexOf(row)]))
             ?? Rows.FirstOrDefault(row => !row.Enabled);
-        // The target's own address is still counted as taken, so a reused row moves. With rows at
-        // 1 and 2 and a disabled row at 3, the disabled row becomes address 4, named for 4.
+        // A reused untouched default takes the lowest free address; a customized row keeps its
+        // address unless an enabled row already holds it.
         DriveDefinition configuration = workingConfiguration.CreateAdditionalDrive(
-            templateToReuse: target is null ? null : definitions[Rows.IndexOf(target)]);
+            reusable: target is null ? null : definitions[Rows.IndexOf(target)]);
         // Only the address text, name and Enabled flag are written to a reused row; its model and
         // other settings stay as they were.
         if (target is not null)

@@ -246,7 +246,7 @@ namespace MelriDor
             // motor must also be in the catalog, so an id left over from another catalog cannot be
             // saved.
             ConfigurableSaveButton.IsEnabled = connected && ConfigurableSettingsAreFresh
-                && state.Settings.State == ConfigurableProductState.Ready
+                && state.Settings.State == ConfigurableRunStates.Idle
                 && SelectedDriveIsStopped
                 && state.DraftAlgorithm is not null
                 && state.DraftMotor is not null

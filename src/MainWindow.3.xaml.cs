@@ -19,7 +19,6 @@ using System.Linq;
 using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
-using OxyPlot.Data;
 using OxyPlot.Series;
 using System.Text.Json;
 using System.Threading;
@@ -311,7 +310,7 @@ public partial class MainWindow : Window
         // RPM — and the gauge scale — show the electrical speed; RPM is the true
         // operating speed, one slip lower for an induction motor.
         SpeedNeedle.Unit = mechanical
-            ? drive?.Model == DriveModel.PmsmFoc ? "SYNC · RPM" : "SPEED · RPM"
+            ? drive?.Model == DriveModel.ConfigurablePmsm ? "SYNC · RPM" : "SPEED · RPM"
             : "FREQUENCY · Hz";
 
         // A sample taken from another drive, or one that cannot be converted, leaves the needle at
@@ -587,7 +586,7 @@ public partial class MainWindow : Window
             return;
         }
         // Only here does a user tab choice change the selected drive and resume polling.
-        SelectDrive(address, resumePolling: true);
+        SelectDrive(address, showDetails: true);
         RefreshWorkspaceNavigation(true);
     }
 
@@ -825,10 +824,10 @@ public partial class MainWindow : Window
                 * Math.Max(1, Math.Ceiling(session.Variables.Length / 8d)));
             var now = DateTimeOffset.UtcNow;
             var variablesByKey = session.LatestValues
-                .Where(pair => now - pair.Value.sampledAt <= maxAge)
+                .Where(pair => now - pair.Value.At <= maxAge)
                 .ToDictionary(
                     pair => pair.Key,
-                    pair => new CsvVariableSample(pair.Value.value, pair.Value.sampledAt),
+                    pair => new CsvVariableSample(pair.Value.Value, pair.Value.At),
                     StringComparer.Ordinal);
             // Direction is written only when CommandSource is 3: 1 when a stored direction exists
             // and is not forward, 0 otherwise, including when none is stored; other sources write

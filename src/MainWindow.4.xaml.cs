@@ -27,7 +27,6 @@ using MelriDor.Diagnostics;
 using MelriDor.Configuration;
 using MelriDor.Controls;
 using MelriDor.Fleet;
-using MelriDor.Hardware;
 using MelriDor.Infrastructure;
 using MelriDor.Security;
 
@@ -488,12 +487,12 @@ namespace MelriDor
                 return;
             }
             ConnectionLinkState state = _blockedByApplicationError
-                ? ConnectionLinkState.AppError
+                ? ConnectionLinkState.Faulted
                 : DisconnectInProgress
                     ? ConnectionLinkState.Disconnecting
                     : Conncet_Button
                         ? ConnectionLinkState.Connected
-                        : ConnectionLinkState.Disconnected;
+                        : ConnectionLinkState.Offline;
             string port = Convert.ToString(cmbComPort.SelectedItem, CultureInfo.InvariantCulture);
             // A selection that is not an int, or no selection at all, shows a baud rate of 0.
             int baud = cmbBaudRate.SelectedItem as int? ?? 0;

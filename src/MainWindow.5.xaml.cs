@@ -127,7 +127,7 @@ namespace MelriDor
         /// </summary>
         private async Task PrepareWindowCloseAsync()
         {
-            await StopConnectionLifecycleAsync();
+            await ShutdownCommunicationAsync();
             _statisticsReader.Dispose();
         }
 
@@ -534,7 +534,7 @@ namespace MelriDor
             Grid.SetColumn(ConnectionTimingButton, narrow ? 0 : 4);
             Grid.SetRow(ConnectionTimingButton, narrow ? 2 : 0);
             Grid.SetColumnSpan(ConnectionTimingButton, narrow ? 2 : 1);
-            ConnectionTimingButton.HorizontalAlignment = narrow ? HorizontalAlignment.Right : HorizontalAlignment.Stretch;
+            ConnectionTimingButton.HorizontalAlignment = narrow ? System.Windows.HorizontalAlignment.Right : System.Windows.HorizontalAlignment.Stretch;
             ConnectionParityField.Margin = new Thickness(0, 0, narrow ? 0 : 14, 0);
             ConnectionStopBitsField.Margin = new Thickness(0, narrow ? 12 : 0, 14, 0);
             ConnectionExchangeField.Margin = new Thickness(0, narrow ? 12 : 0, narrow ? 0 : 14, 0);

@@ -42,31 +42,6 @@ namespace MelriDor
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Immutable side-menu entry. The icon path markup and the accent colour text are parsed
-        /// once in the constructor, so a malformed string throws while the list is being built
-        /// rather than when an entry is drawn.
-        /// </summary>
-        private sealed class WorkspaceNavigationItem
-        {
-            public WorkspaceNavigationItem(string key, string title, string description, string icon, string accent)
-            {
-                Key = key;
-                Title = title;
-                Description = description;
-                Icon = Geometry.Parse(icon);
-                Accent = (Brush)new BrushConverter().ConvertFromString(accent);
-                // A frozen brush cannot be modified afterwards, which lets the same accent be
-                // shared by the menu and the page header.
-                Accent.Freeze();
-            }
-            public string Key { get; }
-            public string Title { get; }
-            public string Description { get; }
-            public Geometry Icon { get; }
-            public Brush Accent { get; }
-        }
-
-        /// <summary>
         /// Fills the menu, binds it and then syncs it to the current tab. AddRange appends, so a
         /// second call would duplicate every entry. Keys must equal the string Tag of a fixed tab;
         /// "dashboard" is the exception and is matched to byte-tagged tabs in

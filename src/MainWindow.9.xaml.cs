@@ -20,7 +20,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using MelriDor.Charts;
-using MelriDor.Models;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;

@@ -413,7 +413,7 @@ namespace MelriDor
             if (!SelectedDriveIsConfigurable || ConfigurableDisplayAlgorithm != ConfigurableControlAlgorithm.Power)
                 return false;
             var settings = CurrentConfigurableState.Settings;
-            SpeedNeedle.Maximum = Math.Max(1, settings?.MaximumPowerWatts ?? 1);
+            SpeedNeedle.Maximum = Math.Max(1d, settings?.MaximumPowerWatts ?? 1);
             SpeedNeedle.Unit = "DC POWER · W";
             SpeedNeedle.ToolTip = LocalProductText(
                 "Measured DC-link input power", "توان ورودی اندازه\u200Cگیری\u200Cشده لینک DC");

@@ -528,7 +528,7 @@ public partial class MainWindow
                     // sample still counts as a success and is shown as PARTIAL DATA.
                     try
                     {
-                        var value = ReadMcuVariable(address, variable);
+                        double value = ReadMcuVariable(address, variable);
                         // Divide divides by ScaleValue but keeps the raw value when ScaleValue is
                         // 0; any other mode multiplies. Example: raw 1500 with Divide and 10 gives
                         // 150.
@@ -651,13 +651,13 @@ public partial class MainWindow
         var freshValues = new Dictionary<string, float>();
         foreach (var pair in _latestVariableValues)
         {
-            if (now - pair.Value.ReceivedAt <= maximumAge)
+            if (now - pair.Value.TimestampUtc <= maximumAge)
                 freshValues[pair.Key] = pair.Value.Value;
         }
         UpdateMonitoredVariableValues(freshValues);
         foreach (var sample in _monitoredVariableValues)
             sample.SampleAgeText = freshValues.ContainsKey(sample.Key)
-                ? $"{Math.Max(0, (int)(now - _latestVariableValues[sample.Key].ReceivedAt).TotalSeconds)}s"
+                ? $"{Math.Max(0, (int)(now - _latestVariableValues[sample.Key].TimestampUtc).TotalSeconds)}s"
                 : string.Empty;
     }
 

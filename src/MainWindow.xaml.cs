@@ -106,7 +106,7 @@ namespace MelriDor
         private bool _selectedDriveOnline;
         private bool _selectedDriveRecovering;
         private bool _closing;
-        private DeferredWindowClose _deferredClose = new();
+        private DeferredWindowClose? _deferredClose;
         private DateTimeOffset _selectedSampleTime = DateTimeOffset.MinValue;
         private bool _updatingSetpointControls;
         private bool _pendingFlushActive;
@@ -123,7 +123,7 @@ namespace MelriDor
         private SerialPort? _port;
         private Stream? _openedPortStream;
         private DriveModbusRtuClient? _driveClient;
-        private int _interval;
+        private int _interval = 100;
         private DispatcherTimer? dispatcherTimer;
         private DateTime startTime;
         private ScopeHoverTracker? _scopeHoverTracker;
@@ -259,7 +259,7 @@ namespace MelriDor
             {
                 return Task.FromResult(false);
             }
-            return _languageChoice ??= ChooseLanguageAsync(persistSelection);
+            return _languageChoice ??= ChangeLanguageAsync(persistSelection);
         }
         private async void WorkspaceChangeLanguage_Click(object sender, RoutedEventArgs e)
         {
@@ -314,7 +314,7 @@ namespace MelriDor
                     state.Message = null;
                     // The matching keys are copied with ToList first, because removing entries
                     // from a dictionary while enumerating its Keys would throw.
-                    foreach (var key in _configurableReferences.Keys.Where(key => key.Address == _selectedSlaveAddress).ToList())
+                    foreach (var key in _configurableReferences.Keys.Where(key => key.Slave == _selectedSlaveAddress).ToList())
                     {
                         _configurableReferences.Remove(key);
                     }

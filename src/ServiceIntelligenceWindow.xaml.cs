@@ -637,7 +637,7 @@ namespace MelriDor
             // only when the display finished.
             _archiveSlaveAddress = slaveAddress;
             _clearSupported = (archive.Capabilities
-                               & ServiceCapabilityFlags.SecureClearSupported) != 0;
+                               & DriveModbusRtuClient.ServiceClearArchiveCapability) != 0;
             // Uses the same conditions as SetControlsForOperation plus the pending-operation
             // flags; UpdateConnectionState at the end derives it again.
             ClearArchiveButton.IsEnabled = _clearSupported && !_isBusy && !_confirmationPending && CanUseDevice;
@@ -783,7 +783,7 @@ namespace MelriDor
             // The last run's average current is shown only when the drive advertises support for
             // it; otherwise that cell names the firmware requirement.
             var hasAverageCurrent = (archive.Capabilities
-                                     & ServiceCapabilityFlags.LastSessionAverageCurrentSupported) != 0;
+                                     & DriveModbusRtuClient.ServiceRunCurrentAverageCapability) != 0;
             AddStress("Instant sample at archive read (not continuous)", string.Format(
                 CultureInfo.InvariantCulture,
                 "Vdc={0} V / T={1} / F={2}",

@@ -56,8 +56,8 @@ namespace MelriDor
 
         internal static string SpeedCalculationHint(DriveModel model)
         {
-            // ObViar7 gets the slip note, and every other model gets the frequency-and-poles note.
-            return model == DriveModel.ObViar7
+            // Induction gets the slip note, and every other model gets the frequency-and-poles note.
+            return model == DriveModel.Induction
                 ? UiLocalization.T("For an induction motor, this is calculated synchronous speed. Actual shaft speed may be lower because of slip.")
                 : UiLocalization.T("Mechanical speed is calculated from electrical frequency and the motor pole count. This is not an independent shaft-speed measurement.");
         }

@@ -232,7 +232,7 @@ public partial class FleetDashboard : UserControl, System.ComponentModel.INotify
             // rebuild stays consistent with them.
             viewModel.SetDisplayMode((KeypadDisplayMode)_displayModeIndex);
             viewModel.SetSelected(viewModel.IsConfigured && viewModel.Address == _selectedAddress);
-            viewModel.RefreshAge(DateTimeOffset.UtcNow, force: true);
+            viewModel.RefreshAge(DateTimeOffset.UtcNow, notify: true);
             Drives.Add(viewModel);
         }
         NotifyCardLayout();
@@ -306,7 +306,7 @@ public partial class FleetDashboard : UserControl, System.ComponentModel.INotify
             }
 
             // Ages are refreshed on every tick, whether or not the tile's state changed.
-            drive.RefreshAge(now, force: true);
+            drive.RefreshAge(now, notify: true);
         }
 
         // The seven summary notifications fire only when some tile went stale, not on every tick.

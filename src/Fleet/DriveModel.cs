@@ -133,7 +133,7 @@ namespace MelriDor.Fleet
             value = double.NaN;
             if (!double.IsFinite(frequencyHz))
                 return false;
-            if (unit == SpeedDisplayUnit.Frequency)
+            if (unit == SpeedDisplayUnit.FrequencyHz)
             {
                 // Frequency passes through unchanged and ignores motorPoles.
                 value = frequencyHz;

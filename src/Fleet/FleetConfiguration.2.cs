@@ -20,7 +20,7 @@ namespace MelriDor.Fleet;
 /// <summary>
 /// Persistent list of configured drives with address, display name and monitoring enable state.
 /// </summary>
-public sealed class FleetConfiguration
+public sealed partial class FleetConfiguration
 {
     /// <summary>
     /// Caps the total list length in Validate, and caps both active drives and total definitions in
@@ -83,7 +83,7 @@ public sealed class FleetConfiguration
     /// poles, and has a blank or default name. Placeholders do not reserve their address.
     /// </summary>
     public static bool IsUnusedDefaultPlaceholder(DriveDefinition? drive)
-        => drive is { Enabled: false, ModelChosen: false, Model: DriveModel.Induction, SpeedUnit: SpeedDisplayUnit.Hertz, MotorPoles: 0 }
+        => drive is { Enabled: false, ModelChosen: false, Model: DriveModel.Induction, SpeedUnit: SpeedDisplayUnit.FrequencyHz, MotorPoles: 0 }
         && (string.IsNullOrWhiteSpace(drive.Name) || NormalizeLegacyDefaultName(drive.Name, drive.Address) == DefaultDriveName(drive.Address));
 
     /// <summary>

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace MelriDor.Infrastructure {
     internal static class ConnectionWork {
-        internal static Task RunAsync(SemaphoreSlim gate, Action<CancellationToken> work, Action? cleanupOnFailure, CancellationToken cancellation,
+        internal static Task RunAsync(SemaphoreSlim gate, Action<CancellationToken> work, Action? cleanupOnFailure = null, CancellationToken cancellation = default,
             TimeSpan? lockTimeout = null) {
             if (gate is null) throw new ArgumentNullException(nameof(gate));
             if (work is null) throw new ArgumentNullException(nameof(work));
