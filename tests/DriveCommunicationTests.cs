@@ -92,11 +92,23 @@ public class DriveCommunicationTests
     }
 
     [Fact]
+    public async Task Studio_read_write_exchange_and_device_identification_reach_the_drive()
+    {
+        var client = Client();
+        Assert.Equal(new ushort[] { 7, 8 }, await client.ReadWriteMultipleRegistersAsync(1, 0x40, 2, 0x40, new ushort[] { 7, 8, 9 }));
+        Assert.Equal(9, _drive[0x42]);
+
+        ModbusDeviceIdentification identification = await client.ReadDeviceIdentificationAsync(1, 1, 0);
+        Assert.Equal("Drive stand-in", identification.VendorName);
+        Assert.Equal(3, identification.Objects.Count);
+    }
+
+    [Fact]
     public async Task Studio_request_the_drive_refuses_becomes_a_protocol_exception()
     {
         var error = await Assert.ThrowsAsync<ModbusProtocolException>(
-            () => Client().ReadWriteMultipleRegistersAsync(1, 0, 1, 0, new ushort[] { 1 }));
-        Assert.Equal(0x01, error.ExceptionCode);
+            () => Client().ReadDeviceIdentificationAsync(1, 4, 0x7F));
+        Assert.Equal(0x02, error.ExceptionCode);
 
         await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => Client().ReadHoldingRegistersAsync(1, 0xFFFF, 2));
     }

@@ -1,8 +1,10 @@
 /*
- * Service hub job: ServiceEvidenceEvaluator turns a diagnostic archive into an assessment; a live
- * fault is reported first, a stopped-drive undervoltage is context, and an incomplete archive is
- * refused.
+ * Service hub job: DriveModbusRtuClient reads and clears the drive's protected service archive
+ * (function 0x45) from the drive stand-in; ServiceEvidenceEvaluator turns an archive into an
+ * assessment; a live fault is reported first, a stopped-drive undervoltage is context, and an
+ * incomplete archive is refused.
  */
+using DriveStandIn;
 using MelriDor.Service;
 using Xunit;
 
@@ -17,6 +19,29 @@ public class ServiceTests
         Live = new ServiceLiveSummary { FaultCode = liveFault, StatusWord = status, ArchiveGeneration = 1 },
         Faults = new List<ServiceFaultRecord>()
     };
+
+    [Fact]
+    public async Task Service_archive_is_read_verified_and_cleared_through_the_private_function()
+    {
+        var drive = new SimulatedDrive(3);
+        var client = new DriveModbusRtuClient(new StandInLine(drive), new SemaphoreSlim(1, 1));
+        drive[8] = 5400;
+        await client.WriteSingleRegisterAsync(3, CfLinkRegisters.RunStop, 0);
+        await client.WriteSingleRegisterAsync(3, 14, 0x2310);
+
+        ServiceDiagnosticArchive archive = await client.ReadServiceDiagnosticArchiveAsync(3, null);
+        Assert.Equal(1u, archive.Lifetime!.StartCount);
+        Assert.Equal(1u, archive.Lifetime.FaultTotal);
+        Assert.Equal(0x2310, archive.Live!.FaultCode);
+        ServiceFaultRecord fault = Assert.Single(archive.Faults);
+        Assert.Equal((0x2310, 540, 1u), (fault.FaultCode, fault.DcBus, fault.Sequence));
+        Assert.NotNull(ServiceEvidenceEvaluator.Evaluate(archive));
+
+        Assert.Equal(1u, await client.ClearServiceDiagnosticArchiveAsync(3, null));
+        archive = await client.ReadServiceDiagnosticArchiveAsync(3, null);
+        Assert.Empty(archive.Faults);
+        Assert.Equal(1u, archive.Live!.ArchiveGeneration);
+    }
 
     [Fact]
     public void Live_fault_code_is_reported_at_read_under_its_group()

@@ -1,20 +1,33 @@
 /*
  * Stand-in for a motor drive (a device, not available here). It answers Modbus RTU frames from
- * its own table of 65536 holding registers: FC03 reads, FC06 and FC16 write into the table, so a
- * later read returns what was written. A frame with a bad CRC or for another slave gets no reply;
- * a broadcast (slave 0) is carried out without a reply. An unknown function gets exception 01, a
- * range past the table exception 02, and a bad register count or byte count exception 03.
+ * its own table of 65536 registers: FC03 and FC04 read it, FC06 and FC16 write into it, so a later
+ * read returns what was written, and FC23 writes and then reads. FC08 echoes the loopback test
+ * (sub-function 0), reports its own bus counters (0x0B..0x12) and clears them (0x0A, 0x14); FC43/14
+ * returns its identification objects, and function 0x45 goes to its ServiceArchive. A frame with a
+ * bad CRC or for another slave gets no reply; a broadcast (slave 0) is carried out without a reply.
+ * An unknown function gets exception 01, a range or object past the table exception 02, and a bad
+ * count, byte count or code exception 03. Writing register 2 (run/stop) or 14 (fault code) over the
+ * line is reported to the archive, which counts starts, stops and faults.
  */
 namespace DriveStandIn;
 
 public sealed class SimulatedDrive
 {
     private readonly ushort[] _registers = new ushort[0x10000];
+    /// <summary>FC08 counters by sub-function: 0x0B bus messages, 0x0C CRC errors, 0x0D exception replies, 0x0E own messages, 0x0F broadcasts.</summary>
+    private readonly ushort[] _counters = new ushort[0x13];
+    private readonly string[] _identification = ["Drive stand-in", "DriveStandIn", "1.0"];
     private readonly object _sync = new();
 
-    public SimulatedDrive(byte slaveAddress) => SlaveAddress = slaveAddress;
+    public SimulatedDrive(byte slaveAddress)
+    {
+        SlaveAddress = slaveAddress;
+        Archive = new ServiceArchive(this);
+    }
 
     public byte SlaveAddress { get; }
+
+    public ServiceArchive Archive { get; }
 
     public ushort this[ushort address]
     {
@@ -25,56 +38,139 @@ public sealed class SimulatedDrive
     /// <summary>Handles one whole request frame and returns the reply frame, or null for none.</summary>
     public byte[]? Process(byte[] frame)
     {
-        if (frame.Length < 4 || Crc16(frame, frame.Length - 2) != (ushort)(frame[^2] | frame[^1] << 8))
+        if (frame.Length < 4)
             return null;
-        byte slave = frame[0];
-        if (slave != SlaveAddress && slave != 0)
-            return null;
-        byte function = frame[1];
-        byte[] reply;
         lock (_sync)
-            reply = Execute(function, frame) ?? Exception(function, 0x01);
-        if (slave == 0)
-            return null;
-        byte[] body = [slave, .. reply];
-        ushort crc = Crc16(body, body.Length);
-        return [.. body, (byte)crc, (byte)(crc >> 8)];
+        {
+            _counters[0x0B]++;
+            if (Crc16(frame, frame.Length - 2) != (ushort)(frame[^2] | frame[^1] << 8))
+            {
+                _counters[0x0C]++;
+                return null;
+            }
+            byte slave = frame[0];
+            if (slave != SlaveAddress && slave != 0)
+                return null;
+            _counters[slave == 0 ? 0x0F : 0x0E]++;
+            byte function = frame[1];
+            byte[] reply = Execute(function, frame) ?? Exception(function, 0x01);
+            if (slave == 0)
+                return null;
+            if ((reply[0] & 0x80) != 0)
+                _counters[0x0D]++;
+            byte[] body = [slave, .. reply];
+            ushort crc = Crc16(body, body.Length);
+            return [.. body, (byte)crc, (byte)(crc >> 8)];
+        }
     }
 
     private byte[]? Execute(byte function, byte[] frame)
     {
-        if (frame.Length < 8)
-            return function is 0x03 or 0x06 or 0x10 ? Exception(function, 0x03) : null;
+        switch (function)
+        {
+            case 0x2B:
+                return Identify(frame);
+            case 0x45:
+                return Archive.Process(frame);
+            case 0x03 or 0x04 or 0x06 or 0x08 or 0x10 or 0x17:
+                if (frame.Length < 8)
+                    return Exception(function, 0x03);
+                break;
+            default:
+                return null;
+        }
         int address = frame[2] << 8 | frame[3];
         int value = frame[4] << 8 | frame[5];
         switch (function)
         {
-            case 0x03:
-                if (value is 0 or > 125)
-                    return Exception(function, 0x03);
-                if (address + value > _registers.Length)
-                    return Exception(function, 0x02);
-                byte[] data = new byte[value * 2];
-                for (int index = 0; index < value; index++)
-                {
-                    data[index * 2] = (byte)(_registers[address + index] >> 8);
-                    data[index * 2 + 1] = (byte)_registers[address + index];
-                }
-                return [function, (byte)data.Length, .. data];
             case 0x06:
                 _registers[address] = (ushort)value;
+                Written(address, 1);
                 return frame[1..6];
+            case 0x08:
+                return Diagnose(frame, address);
             case 0x10:
-                if (value is 0 or > 123 || frame.Length != 9 + value * 2 || frame[6] != value * 2)
+                return frame.Length != 9 + value * 2 || frame[6] != value * 2
+                    ? Exception(function, 0x03)
+                    : Write(function, address, value, frame, 7) ?? frame[1..6];
+            case 0x17:
+                int writeCount = frame[8] << 8 | frame[9];
+                if (value is 0 or > 125 || frame.Length < 13 || frame.Length != 13 + writeCount * 2 || frame[10] != writeCount * 2)
                     return Exception(function, 0x03);
-                if (address + value > _registers.Length)
-                    return Exception(function, 0x02);
-                for (int index = 0; index < value; index++)
-                    _registers[address + index] = (ushort)(frame[7 + index * 2] << 8 | frame[8 + index * 2]);
-                return frame[1..6];
+                return Write(function, frame[6] << 8 | frame[7], writeCount, frame, 11) ?? Read(function, address, value);
             default:
-                return null;
+                return Read(function, address, value);
         }
+    }
+
+    private byte[] Read(byte function, int address, int count)
+    {
+        if (count is 0 or > 125)
+            return Exception(function, 0x03);
+        if (address + count > _registers.Length)
+            return Exception(function, 0x02);
+        byte[] data = new byte[count * 2];
+        for (int index = 0; index < count; index++)
+        {
+            data[index * 2] = (byte)(_registers[address + index] >> 8);
+            data[index * 2 + 1] = (byte)_registers[address + index];
+        }
+        return [function, (byte)data.Length, .. data];
+    }
+
+    /// <summary>Writes count words from the frame at offset; returns an exception reply, or null when written.</summary>
+    private byte[]? Write(byte function, int address, int count, byte[] frame, int offset)
+    {
+        if (count is 0 or > 123)
+            return Exception(function, 0x03);
+        if (address + count > _registers.Length)
+            return Exception(function, 0x02);
+        for (int index = 0; index < count; index++)
+            _registers[address + index] = (ushort)(frame[offset + index * 2] << 8 | frame[offset + 1 + index * 2]);
+        Written(address, count);
+        return null;
+    }
+
+    private void Written(int address, int count)
+    {
+        for (int index = address; index < address + count; index++)
+            if (index is 2 or 14)
+                Archive.Record(index, _registers[index]);
+    }
+
+    private byte[] Diagnose(byte[] frame, int subFunction)
+    {
+        switch (subFunction)
+        {
+            case 0x00:
+                break;
+            case 0x0A:
+                Array.Clear(_counters);
+                break;
+            case 0x14:
+                _counters[0x12] = 0;
+                break;
+            case 0x02 or (>= 0x0B and <= 0x12):
+                return [0x08, frame[2], frame[3], (byte)(_counters[subFunction] >> 8), (byte)_counters[subFunction]];
+            default:
+                return Exception(0x08, 0x01);
+        }
+        return frame[1..6];
+    }
+
+    /// <summary>FC43/14: levels 1 to 3 stream the objects from the requested one on, level 4 returns that one object.</summary>
+    private byte[] Identify(byte[] frame)
+    {
+        if (frame.Length != 7 || frame[2] != 0x0E || frame[3] is < 1 or > 4)
+            return Exception(0x2B, 0x03);
+        int first = frame[4];
+        if (first >= _identification.Length)
+            return Exception(0x2B, 0x02);
+        int last = frame[3] == 4 ? first : _identification.Length - 1;
+        List<byte> reply = [0x2B, 0x0E, frame[3], 0x81, 0x00, 0x00, (byte)(last - first + 1)];
+        for (int id = first; id <= last; id++)
+            reply.AddRange([(byte)id, (byte)_identification[id].Length, .. System.Text.Encoding.ASCII.GetBytes(_identification[id])]);
+        return [.. reply];
     }
 
     private static byte[] Exception(byte function, byte code) => [(byte)(function | 0x80), code];
