@@ -17,17 +17,16 @@ public sealed class SimulatedDrive
     /// <summary>FC08 counters by sub-function: 0x0B bus messages, 0x0C CRC errors, 0x0D exception replies, 0x0E own messages, 0x0F broadcasts.</summary>
     private readonly ushort[] _counters = new ushort[0x13];
     private readonly string[] _identification = ["Drive stand-in", "DriveStandIn", "1.0"];
+    private readonly ServiceArchive _archive;
     private readonly object _sync = new();
 
     public SimulatedDrive(byte slaveAddress)
     {
         SlaveAddress = slaveAddress;
-        Archive = new ServiceArchive(this);
+        _archive = new ServiceArchive(this);
     }
 
     public byte SlaveAddress { get; }
-
-    public ServiceArchive Archive { get; }
 
     public ushort this[ushort address]
     {
@@ -71,7 +70,7 @@ public sealed class SimulatedDrive
             case 0x2B:
                 return Identify(frame);
             case 0x45:
-                return Archive.Process(frame);
+                return _archive.Process(frame);
             case 0x03 or 0x04 or 0x06 or 0x08 or 0x10 or 0x17:
                 if (frame.Length < 8)
                     return Exception(function, 0x03);
@@ -94,8 +93,10 @@ public sealed class SimulatedDrive
                     ? Exception(function, 0x03)
                     : Write(function, address, value, frame, 7) ?? frame[1..6];
             case 0x17:
+                if (value is 0 or > 125 || frame.Length < 13)
+                    return Exception(function, 0x03);
                 int writeCount = frame[8] << 8 | frame[9];
-                if (value is 0 or > 125 || frame.Length < 13 || frame.Length != 13 + writeCount * 2 || frame[10] != writeCount * 2)
+                if (frame.Length != 13 + writeCount * 2 || frame[10] != writeCount * 2)
                     return Exception(function, 0x03);
                 return Write(function, frame[6] << 8 | frame[7], writeCount, frame, 11) ?? Read(function, address, value);
             default:
@@ -135,7 +136,7 @@ public sealed class SimulatedDrive
     {
         for (int index = address; index < address + count; index++)
             if (index is 2 or 14)
-                Archive.Record(index, _registers[index]);
+                _archive.Record(index, _registers[index]);
     }
 
     private byte[] Diagnose(byte[] frame, int subFunction)
