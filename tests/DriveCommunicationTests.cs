@@ -64,14 +64,38 @@ public class DriveCommunicationTests
         Assert.Equal(33, capture.Rx.Length);
     }
 
+    private async Task<DriveTelemetry> TelemetryAsync(DriveModbusRtuClient client) =>
+        DriveTelemetry.FromRegisters(1, await client.ReadHoldingRegistersAsync(1, 1, 14), DateTimeOffset.UtcNow);
+
     [Fact]
-    public async Task Motor_commands_are_written_and_read_back()
+    public async Task Motor_start_and_stop_as_the_start_button_writes_them_show_in_the_telemetry()
     {
         var client = Client();
-        await client.WriteSingleRegisterAsync(1, CfLinkRegisters.TargetFrequency, 500);
-        await client.WriteMultipleRegistersAsync(1, CfLinkRegisters.AccelerationTime, new ushort[] { 50, 70 });
+        foreach (var (address, value) in new (ushort, ushort)[] { (3, 50), (4, 70), (1, 500), (2, 4), (1, 500) })
+            await client.WriteSingleRegisterAsync(1, address, value);
 
-        Assert.Equal(new ushort[] { 500, 0, 50, 70 }, await client.ReadHoldingRegistersAsync(1, CfLinkRegisters.TargetFrequency, 4));
+        DriveTelemetry running = await TelemetryAsync(client);
+        Assert.Equal(((ushort)3, (bool?)true, 50.0, 5.0), (running.CommandSource, running.ReportedRunning, running.Frequency, running.AccelerationTime));
+
+        await client.WriteSingleRegisterAsync(1, CfLinkRegisters.RunStop, 1);
+        DriveTelemetry stopped = await TelemetryAsync(client);
+        Assert.Equal(((ushort)3, (bool?)false, 0.0), (stopped.CommandSource, stopped.ReportedRunning, stopped.Frequency));
+    }
+
+    [Fact]
+    public async Task Configurable_settings_and_motor_catalog_are_read_and_a_command_runs_through_register_300()
+    {
+        var client = Client();
+        async Task<ConfigurablePmsmSettings> ReadAsync() => ConfigurablePmsmSettings.FromRegisters(
+            await client.ReadHoldingRegistersAsync(1, ConfigurablePmsmSettings.BaseRegister, ConfigurablePmsmSettings.RegisterCount));
+        ConfigurablePmsmSettings settings = await ReadAsync();
+        ushort[] catalog = await client.ReadHoldingRegistersAsync(1, ConfigurablePmsmSettings.CatalogBaseRegister,
+            (ushort)(settings.MotorCount * ConfigurablePmsmSettings.CatalogRecordWordCount));
+        settings.ValidateCatalog(ConfigurablePmsmMotorCatalog.FromRegisters(catalog, settings.MotorCount));
+
+        await client.WriteSingleRegisterAsync(1, ConfigurablePmsmSettings.CommandRegister, 2);
+        Assert.Equal(1, (await ReadAsync()).State);
+        Assert.True((await TelemetryAsync(client)).ReportedRunning);
     }
 
     [Fact]

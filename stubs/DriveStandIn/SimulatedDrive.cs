@@ -6,8 +6,16 @@
  * returns its identification objects, and function 0x45 goes to its ServiceArchive. A frame with a
  * bad CRC or for another slave gets no reply; a broadcast (slave 0) is carried out without a reply.
  * An unknown function gets exception 01, a range or object past the table exception 02, and a bad
- * count, byte count or code exception 03. Writing register 2 (run/stop) or 14 (fault code) over the
- * line is reported to the archive, which counts starts, stops and faults.
+ * count, byte count or code exception 03.
+ * Some registers report the drive rather than what was written. Register 2 reads the command
+ * source 3 (commands over the line); a write there is a command: 1 stops, any other value runs.
+ * Register 14 reads the run state (0xA000 running, 0xA001 stopped) unless a fault code written
+ * there is latched, until 0, 0xA000 or 0xA001 is written. While running, the output frequency
+ * (6) follows the target (1); a stop sets it to 0. The PMSM block (0x0100) and the configurable
+ * PMSM block (0x0120) start valid, with a catalog of MotorCount motors at 0x0200; the configurable
+ * limits follow its algorithm (290), and a command written to 300 is carried out as on register 2,
+ * sets the state word (296, 1 running, 0 idle) and reads 0 again. Commands and fault codes are
+ * reported to the archive, which counts starts, stops and faults.
  */
 namespace DriveStandIn;
 
@@ -19,11 +27,36 @@ public sealed class SimulatedDrive
     private readonly string[] _identification = ["Drive stand-in", "DriveStandIn", "1.0"];
     private readonly ServiceArchive _archive;
     private readonly object _sync = new();
+    private bool _running;
+
+    private const ushort CommandSource = 3;
+    private const ushort RunningCode = 0xA000;
+    private const ushort StoppedCode = 0xA001;
+    private const ushort MotorCount = 3;
 
     public SimulatedDrive(byte slaveAddress)
     {
         SlaveAddress = slaveAddress;
         _archive = new ServiceArchive(this);
+        _registers[2] = CommandSource;
+        _registers[14] = StoppedCode;
+        // PMSM block: signature "PM", version 1, mode 1, no random frequency, carrier 4 to 16 kHz, now 8 kHz.
+        ushort[] pmsm = [0x504D, 1, 1, 0, 4000, 16000, 8000];
+        pmsm.CopyTo(_registers, 0x0100);
+        // Configurable block: signature "CP", version 1, speed algorithm, motor 1, reference 0, its
+        // limit, 2000 W, no measured power, idle, the motor count, its minimum, profile off, no command.
+        ushort[] configurable = [0x4350, 1, 1, 1, 0, 0, 2000, 0, 0, MotorCount, 0, 0, 0];
+        configurable.CopyTo(_registers, 0x0120);
+        SetAlgorithmLimits();
+        // Catalog: 25 words a motor from 0x0200, the id, then the ASCII name two bytes a word.
+        for (int motor = 1; motor <= MotorCount; motor++)
+        {
+            int record = 0x0200 + (motor - 1) * 25;
+            _registers[record] = (ushort)motor;
+            byte[] name = System.Text.Encoding.ASCII.GetBytes($"Stand-in motor {motor}");
+            for (int index = 0; index < name.Length; index++)
+                _registers[record + 1 + index / 2] |= (ushort)(name[index] << (index % 2 == 0 ? 8 : 0));
+        }
     }
 
     public byte SlaveAddress { get; }
@@ -135,8 +168,52 @@ public sealed class SimulatedDrive
     private void Written(int address, int count)
     {
         for (int index = address; index < address + count; index++)
-            if (index is 2 or 14)
-                _archive.Record(index, _registers[index]);
+        {
+            ushort value = _registers[index];
+            switch (index)
+            {
+                case 1 when _running:
+                    _registers[6] = value;
+                    break;
+                case 2:
+                    _registers[2] = CommandSource;
+                    Command(value);
+                    break;
+                case 14:
+                    _archive.Record(14, value);
+                    if (value is 0 or RunningCode or StoppedCode)
+                        _registers[14] = _running ? RunningCode : StoppedCode;
+                    break;
+                case 290:
+                    SetAlgorithmLimits();
+                    break;
+                case 300 when value != 0:
+                    _registers[300] = 0;
+                    _registers[296] = value == 1 ? (ushort)0 : (ushort)1;
+                    Command(value);
+                    break;
+            }
+        }
+    }
+
+    /// <summary>Run/stop command: 1 stops, any other value runs at the target frequency.</summary>
+    private void Command(ushort value)
+    {
+        _archive.Record(2, value);
+        _running = value != 1;
+        _registers[6] = _running ? _registers[1] : (ushort)0;
+        if (_registers[14] is RunningCode or StoppedCode)
+            _registers[14] = _running ? RunningCode : StoppedCode;
+    }
+
+    /// <summary>Configurable limits of the algorithm in 290: power 0 to 100.0 %, speed 5.0 to 50.0 Hz; a reference outside them is reset to 0.</summary>
+    private void SetAlgorithmLimits()
+    {
+        bool power = _registers[290] == 0;
+        _registers[293] = power ? (ushort)1000 : (ushort)500;
+        _registers[298] = power ? (ushort)0 : (ushort)50;
+        if (_registers[292] > _registers[293] || _registers[292] != 0 && _registers[292] < _registers[298])
+            _registers[292] = 0;
     }
 
     private byte[] Diagnose(byte[] frame, int subFunction)
