@@ -31,9 +31,10 @@ while (true)
     {
         if (frame.Count == 0)
             continue;
+        byte[] request = [.. frame];
         foreach (SimulatedDrive drive in drives)
         {
-            byte[]? reply = drive.Process([.. frame]);
+            byte[]? reply = drive.Process(request);
             if (reply != null)
                 port.Write(reply, 0, reply.Length);
         }

@@ -27,7 +27,6 @@ public sealed class SimulatedDrive
     private readonly string[] _identification = ["Drive stand-in", "DriveStandIn", "1.0"];
     private readonly ServiceArchive _archive;
     private readonly object _sync = new();
-    private bool _running;
 
     private const ushort CommandSource = 3;
     private const ushort RunningCode = 0xA000;
@@ -172,7 +171,7 @@ public sealed class SimulatedDrive
             ushort value = _registers[index];
             switch (index)
             {
-                case 1 when _running:
+                case 1 when _archive.Running:
                     _registers[6] = value;
                     break;
                 case 2:
@@ -182,7 +181,7 @@ public sealed class SimulatedDrive
                 case 14:
                     _archive.Record(14, value);
                     if (value is 0 or RunningCode or StoppedCode)
-                        _registers[14] = _running ? RunningCode : StoppedCode;
+                        _registers[14] = _archive.Running ? RunningCode : StoppedCode;
                     break;
                 case 290:
                     SetAlgorithmLimits();
@@ -200,10 +199,10 @@ public sealed class SimulatedDrive
     private void Command(ushort value)
     {
         _archive.Record(2, value);
-        _running = value != 1;
-        _registers[6] = _running ? _registers[1] : (ushort)0;
+        bool running = _archive.Running;
+        _registers[6] = running ? _registers[1] : (ushort)0;
         if (_registers[14] is RunningCode or StoppedCode)
-            _registers[14] = _running ? RunningCode : StoppedCode;
+            _registers[14] = running ? RunningCode : StoppedCode;
     }
 
     /// <summary>Configurable limits of the algorithm in 290: power 0 to 100.0 %, speed 5.0 to 50.0 Hz; a reference outside them is reset to 0.</summary>
