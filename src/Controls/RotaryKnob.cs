@@ -22,6 +22,8 @@ public sealed class RotaryKnob : RangeBase
     protected override Size MeasureOverride(Size constraint)=>new(double.IsInfinity(constraint.Width)?100:Math.Min(100,constraint.Width),double.IsInfinity(constraint.Height)?100:Math.Min(100,constraint.Height));
     protected override System.Windows.Automation.Peers.AutomationPeer OnCreateAutomationPeer()=>new RotaryKnobAutomationPeer(this);
     protected override void OnValueChanged(double oldValue,double newValue){base.OnValueChanged(oldValue,newValue);InvalidateVisual();}
+    protected override void OnMinimumChanged(double oldMinimum,double newMinimum){base.OnMinimumChanged(oldMinimum,newMinimum);InvalidateVisual();}
+    protected override void OnMaximumChanged(double oldMaximum,double newMaximum){base.OnMaximumChanged(oldMaximum,newMaximum);InvalidateVisual();}
     protected override void OnGotKeyboardFocus(System.Windows.Input.KeyboardFocusChangedEventArgs e){base.OnGotKeyboardFocus(e);InvalidateVisual();}
     protected override void OnLostKeyboardFocus(System.Windows.Input.KeyboardFocusChangedEventArgs e){base.OnLostKeyboardFocus(e);InvalidateVisual();}
     protected override void OnRender(DrawingContext dc){
