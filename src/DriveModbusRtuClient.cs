@@ -623,7 +623,7 @@ public sealed class DriveModbusRtuClient
             // Each pass first judges the current reply, so the first CLEAR reply counts before any
             // polling. Up to 40 status polls follow, each after a 75 ms delay, reporting progress
             // 15 to 93.
-            for (int attempt = 0; attempt < 40; attempt++)
+            for (int attempt = 0; attempt <= 40; attempt++)
             {
                 if (reply.Status == 0)
                 {
@@ -638,6 +638,11 @@ public sealed class DriveModbusRtuClient
 
                     ReportProgress(progress, 100);
                     return reply.Generation;
+                }
+
+                if (attempt == 40)
+                {
+                    break;
                 }
 
                 await Task.Delay(75).ConfigureAwait(false);
