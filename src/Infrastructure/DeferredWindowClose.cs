@@ -42,6 +42,7 @@ namespace MelriDor.Infrastructure {
 
         async void CompleteCloseAsync() {
             try {
+                await Task.Yield();
                 await _cleanup();
             } catch (Exception ex) {
                 _approved = false;
