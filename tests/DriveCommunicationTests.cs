@@ -28,7 +28,8 @@ public class DriveCommunicationTests
         var probes = new List<Func<CancellationToken, Task<string>>>
         {
             _ => Task.FromResult<string>(null!),
-            async _ => (await Client().ReadHoldingRegistersAsync(1, 1, 14)).Length == 14 ? "COM7" : null!
+            async _ => (await Client().ReadHoldingRegistersAsync(1, 1, 14)).Length == 14 ? "COM7" : null!,
+            async token => { await Task.Delay(-1, token).ContinueWith(_ => { }); throw new IOException("The port was closed."); }
         };
 
         Assert.Equal("COM7", await StartupPortDiscovery.FindFirstAsync(probes, TimeSpan.FromSeconds(5)));

@@ -69,11 +69,11 @@ namespace MelriDor.Infrastructure
             }
             finally
             {
-                // Cancelling first lets still-running probes stop; their cancellation exceptions
-                // are then ignored while waiting for them.
+                // Cancelling first lets still-running probes stop; their exceptions are then
+                // ignored while waiting for them.
                 cancellation.Cancel();
                 try { await Task.WhenAll(tasks).ConfigureAwait(false); }
-                catch (OperationCanceledException) when (
+                catch (Exception) when (
                     cancellation.IsCancellationRequested)
                 {
                     // Startup does not depend on abandoned probe shutdowns.
