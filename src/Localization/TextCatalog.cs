@@ -474,7 +474,7 @@ namespace MelriDor.Localization
                 var index = 0;
                 foreach (Match match in matches)
                 {
-                    pattern.Append(Regex.Escape(entry.Key[index..match.Index]));
+                    pattern.Append(Regex.Escape(entry.Key[index..match.Index].Replace("{{", "{").Replace("}}", "}")));
                     identifiers.Add(match.Groups["id"].Value);
                     // The first occurrence of each exact placeholder text gets a named group p0,
                     // p1 and so on. A repeat of that text must match the same value through a
@@ -498,7 +498,7 @@ namespace MelriDor.Localization
                     }
                     index = match.Index + match.Length;
                 }
-                pattern.Append(Regex.Escape(entry.Key[index..])).Append(@"\z");
+                pattern.Append(Regex.Escape(entry.Key[index..].Replace("{{", "{").Replace("}}", "}"))).Append(@"\z");
                 // The translation must use the same set of indexes as the key, and each
                 // placeholder text verbatim with its format, or building the table throws.
                 // Otherwise the lookup by token text in Translate could not find its capture.
@@ -514,7 +514,7 @@ namespace MelriDor.Localization
                 // key's length. Sorting puts longer keys first, so a longer key is tried before a
                 // shorter one that could also match. OrderByDescending is stable, so keys of equal
                 // length keep their enumeration order.
-                templates.Add(new Template(entry.Key[..matches[0].Index], entry.Value, new Regex(pattern.ToString(), RegexOptions.CultureInvariant | RegexOptions.Singleline, TimeSpan.FromMilliseconds(50)), entry.Key.Length, captures));
+                templates.Add(new Template(entry.Key[..matches[0].Index].Replace("{{", "{").Replace("}}", "}"), entry.Value, new Regex(pattern.ToString(), RegexOptions.CultureInvariant | RegexOptions.Singleline, TimeSpan.FromMilliseconds(50)), entry.Key.Length, captures));
             }
             return templates.OrderByDescending(item => item.Specificity).ToArray();
         }
