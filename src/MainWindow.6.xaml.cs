@@ -328,6 +328,8 @@ namespace MelriDor
                     button.ToolTip = "REVERSE";
                 else if (button == Sendbtn_Freq || button == Sendbtn_ACC || button == Sendbtn_DEC)
                     button.ToolTip = "Apply this value to the selected drive";
+                else
+                    button.ToolTip = null;
             }
         }
 
@@ -395,10 +397,10 @@ namespace MelriDor
             foreach (var child in childrenAboveClosedParent.Reverse())
             {
                 try { child.DismissForShutdown(); }
-                catch (Exception ex) when (failure == null || FailurePolicy.IsFatal(ex)) { failure = ex; }
+                catch (Exception ex) { if (failure == null || FailurePolicy.IsFatal(ex)) failure = ex; }
             }
             try { PresentInlinePanel(); }
-            catch (Exception ex) when (failure == null || FailurePolicy.IsFatal(ex)) { failure = ex; }
+            catch (Exception ex) { if (failure == null || FailurePolicy.IsFatal(ex)) failure = ex; }
             if (failure != null)
                 ExceptionDispatchInfo.Capture(failure).Throw();
         }
@@ -463,7 +465,7 @@ namespace MelriDor
             foreach (var panel in _inlinePanels.ToArray().Reverse())
             {
                 try { panel.DismissForShutdown(); }
-                catch (Exception ex) when (failure == null || FailurePolicy.IsFatal(ex)) { failure = ex; }
+                catch (Exception ex) { if (failure == null || FailurePolicy.IsFatal(ex)) failure = ex; }
             }
             if (failure != null)
                 ExceptionDispatchInfo.Capture(failure).Throw();
