@@ -160,7 +160,7 @@ namespace MelriDor
             // The time is worked out from wall-clock DateTime.Now rather than by counting ticks,
             // so late or skipped ticks do not make the shown time drift.
             TimeSpan elapsed = DateTime.Now - startTime;
-            DigitalGaugeControl.Text = elapsed.ToString(@"hh\:mm\:ss");
+            DigitalGaugeControl.Text = string.Format(CultureInfo.InvariantCulture, "{0:00}:{1:mm\\:ss}", (long)elapsed.TotalHours, elapsed);
         }
 
         private void UpdateDriveCommandSource(ushort driveCommandSource)
@@ -857,8 +857,7 @@ namespace MelriDor
 
         /// <summary>
         /// A valid variable has a non-blank name, a positive size and an address from 0x20000000 up
-        /// to but not including 0x20020000. That window is the same one ConvertRamAddressToModbus
-        /// accepts.
+        /// to but not including 0x20020000. ConvertRamAddressToModbus checks the same window.
         /// </summary>
         private static bool IsValidPersistedVariable(McuVariable variable) =>
             variable != null &&
@@ -918,7 +917,11 @@ namespace MelriDor
             if (addr >= 0x20000000 && addr < 0x20020000)
             {
                 uint offset = addr - 0x20000000;
-                return (ushort)(0x4000 + (offset / 2));
+                uint registerAddress = 0x4000 + (offset / 2);
+                if (registerAddress <= ushort.MaxValue)
+                {
+                    return (ushort)registerAddress;
+                }
             }
 
             throw new System.ArgumentException("Address is not in STM32 SRAM range.");
@@ -961,6 +964,16 @@ namespace MelriDor
             {
                 ushort[] result = ReadMonitorHoldingRegisters(slaveId, modbusAddress, 1);
                 string type = variable.DataType.Trim().ToLowerInvariant();
+
+                // A one-byte variable takes the low byte of the register at an even address and
+                // the high byte at an odd address.
+                if (variable.SizeBytes == 1)
+                {
+                    byte single = (byte)((variable.AddressValue & 1) != 0 ? result[0] >> 8 : result[0] & 0xFF);
+                    if (type == "int8_t" || type == "int8" || type == "signed char")
+                        return (sbyte)single;
+                    return single;
+                }
 
                 // Signed 16-bit types are sign-extended, so 0xFFFF reads as -1. Every other small
                 // type reads as unsigned, from 0 to 65535.

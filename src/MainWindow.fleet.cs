@@ -524,8 +524,9 @@ public partial class MainWindow
                     session.VariableCursor = (session.VariableCursor + 1) % variables.Length;
                     if (generation != Volatile.Read(in _connectionGeneration)
                         || variableRevision != Volatile.Read(in session.VariableRevision)) break;
-                    // A failed read stores NaN for that variable and ends the batch. The main
-                    // sample still counts as a success and is shown as PARTIAL DATA.
+                    // A failed read, or an address beyond the last register, stores NaN for that
+                    // variable and ends the batch. The main sample still counts as a success and is
+                    // shown as PARTIAL DATA.
                     try
                     {
                         double value = ReadMcuVariable(address, variable);
@@ -539,7 +540,7 @@ public partial class MainWindow
                         dynamicValues[key] = (float)value;
                         dynamicTimes[key] = DateTimeOffset.UtcNow;
                     }
-                    catch (Exception exception) when (IsExpectedCommunicationError(exception))
+                    catch (Exception exception) when (IsExpectedCommunicationError(exception) || exception is ArgumentException)
                     { dynamicValues[GetPersistentVariableKey(variable)] = float.NaN; dynamicFailed = true; break; }
                 }
             }
