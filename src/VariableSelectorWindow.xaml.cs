@@ -416,7 +416,7 @@ public partial class VariableSelectorWindow : InlinePanel
         }
 
         // Pass 2: after the typedefs are known, scan only the already-read file contents for global variables.
-        var globalVarRegex = new Regex(@"(?:^|\n)\s*(?:(?:extern|static|volatile|const)\s+)*(?<type>[a-zA-Z_][a-zA-Z0-9_]*)\s+(?<name>[a-zA-Z_][a-zA-Z0-9_]*)(?:\[[^\]]*\])?\s*(?:=\s*[^;]+)?;", RegexOptions.Multiline);
+        var globalVarRegex = new Regex(@"(?:^|\n)\s*(?:(?:extern|static|volatile|const)\s+)*(?!return\b)(?<type>[a-zA-Z_][a-zA-Z0-9_]*)\s+(?<name>[a-zA-Z_][a-zA-Z0-9_]*)(?:\[[^\]]*\])?\s*(?:=\s*[^;]+)?;", RegexOptions.Multiline);
 
         // Struct typedefs are removed from each stored text first, so their member lines are not
         // taken for globals.
@@ -557,7 +557,7 @@ public partial class VariableSelectorWindow : InlinePanel
         // Previous choices are reapplied before the list is shown, so restored rows appear already
         // checked and coloured.
         RestorePreviousSelections();
-        _variableSearch.SetItems(AllVariables);
+        RefreshVariableList();
     }
 
     private void BtnApply_Click(object sender, RoutedEventArgs e)
@@ -630,7 +630,7 @@ public partial class VariableSelectorWindow : InlinePanel
             _parsedStructs = previousStructs;
             _variableTypes = previousTypes;
             TxtFilePath.Text = previousFilePath;
-            _variableSearch.SetItems(previousVariables);
+            RefreshVariableList();
             return false;
         }
     }
