@@ -1,7 +1,7 @@
 /*
  * Keeps the saved list's format version and the JSON fields this version does not know, and
  * Clone gives a separate copy to edit. The drive list and its rules (default list, free address,
- * placeholders, legacy names, Load, Validate, Save) are in FleetConfiguration.2.cs.
+ * placeholders, legacy names, Load, Validate, Save) are in FleetConfiguration.DriveList.cs.
  */
 using System.IO;
 using System.Text.Json;
