@@ -259,7 +259,7 @@ namespace MelriDor
             ConfigurableReferenceApplyButton.IsEnabled = ConfigurableCommandIsReady
                 && CanEditConnectedDrive;
             // During an operation the status text is left to that operation. Otherwise the first
-            // match wins: an explicit message, unsupported firmware, Conncet_Button false, dirty
+            // match wins: an explicit message, unsupported firmware, _connected false, dirty
             // selection, stale settings, profile disabled, and finally verified.
             if (!_configurableOperation)
             {
@@ -268,7 +268,7 @@ namespace MelriDor
                         ? LocalProductText(
                             "This firmware does not support the new product. Use the supplied PC firmware.",
                             "این فریم‌ور از محصول جدید پشتیبانی نمی‌کند. نسخه PC فریم‌ور پیوست را استفاده کنید.")
-                        : !Conncet_Button
+                        : !_connected
                             ? LocalProductText(
                                 "Connect to read the motor list from the drive.",
                                 "برای دریافت فهرست موتورها از درایو، اتصال را برقرار کنید.")

@@ -45,7 +45,7 @@ public partial class MainWindow
             _connectionAttemptCancellation?.Cancel();
             return;
         }
-        if (Conncet_Button)
+        if (_connected)
         {
             await DisconnectAsync();
             RefreshConnectionMonitorState();
@@ -82,7 +82,7 @@ public partial class MainWindow
             if (_port is null)
                 return;
             _hasEverConnected = true;
-            Conncet_Button = true;
+            _connected = true;
             StartFleetPolling();
             SetCommunicationLed(false, "WAITING");
         }
@@ -171,7 +171,7 @@ public partial class MainWindow
     private async Task Stop_CommunicationAsync()
     {
         _connectionAttemptCancellation?.Cancel();
-        if (Conncet_Button || _port is not null)
+        if (_connected || _port is not null)
             await DisconnectAsync();
     }
 
@@ -202,7 +202,7 @@ public partial class MainWindow
     private async Task ReleaseClosedSerialPortAsync(int generation)
     {
         SerialPort? port = _port;
-        if (!Conncet_Button || DisconnectInProgress || _closing || port is null || port.IsOpen
+        if (!_connected || DisconnectInProgress || _closing || port is null || port.IsOpen
             || generation != Volatile.Read(in _connectionGeneration))
             return;
         await DisconnectAsync();
@@ -226,14 +226,14 @@ public partial class MainWindow
 
     private void UpdateConnectionControlAvailability()
     {
-        bool editable = !_connecting && !Conncet_Button && !DisconnectInProgress && !_blockedByApplicationError && !_closing;
+        bool editable = !_connecting && !_connected && !DisconnectInProgress && !_blockedByApplicationError && !_closing;
         foreach (var control in new Control[] { cmbComPort, cmbBaudRate, cmbDataBits, cmbParity, cmbStopBits, txtSlaveAddress })
             control.IsEnabled = editable;
         btnStart.IsEnabled = !DisconnectInProgress && !_blockedByApplicationError && !_closing;
         btnStart.Content = UiLocalization.T(_blockedByApplicationError ? "RESTART REQUIRED"
             : DisconnectInProgress ? "DISCONNECTING..."
             : _connecting ? "CANCEL CONNECTION"
-            : Conncet_Button ? "DISCONNECT" : "CONNECT");
+            : _connected ? "DISCONNECT" : "CONNECT");
         RefreshConnectionMonitorState();
     }
 

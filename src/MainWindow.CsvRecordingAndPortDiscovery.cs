@@ -180,14 +180,14 @@ public partial class MainWindow : Window
             || (HasOpenCsv(session) && session.Csv?.IsRecording != true);
         CsvPanel.RowsWritten = session.Csv?.RowsWritten ?? 0;
         CsvPanel.UpdateLivePreview(session.Csv);
-        // While recording, the normal message appears only when Conncet_Button is set and the
+        // While recording, the normal message appears only when _connected is set and the
         // session has no gap; otherwise the panel reports waiting for a fresh sample.
         CsvPanel.StatusText = !string.IsNullOrEmpty(session.Csv?.LastError)
             ? $"Recording stopped: {session.Csv!.LastError}"
             : CsvPanel.IsStopping
             ? "Writing remaining samples and closing the file…"
             : CsvPanel.IsRecording
-            ? Conncet_Button && !session.HadGap
+            ? _connected && !session.HadGap
                 ? "Recording • All monitored data except dq • Independent of the active tab and chart Pause"
                 : "Recording is active; waiting for a fresh sample from this drive…"
             : session.Csv != null
@@ -509,7 +509,7 @@ public partial class MainWindow : Window
             // The user may have connected, started disconnecting or closed during the probe; the
             // result is then dropped so it cannot overwrite their settings.
             if (discovered is null
-                || _blockedByApplicationError || _connecting || Conncet_Button || DisconnectInProgress || _closing)
+                || _blockedByApplicationError || _connecting || _connected || DisconnectInProgress || _closing)
                 return false;
             RefreshComPortItems(discovered.PortName);
             // If the found port vanished from the refreshed list, no serial settings are applied.

@@ -397,7 +397,7 @@ namespace MelriDor
             // Captured so the finally block disposes this source, and clears the field only if no
             // newer source replaced it.
             CancellationTokenSource? attemptCancellation = _connectionCancellation;
-            Conncet_Button = false;
+            _connected = false;
             RefreshConnectedPanelActions();
             Exception? failure = null;
             try

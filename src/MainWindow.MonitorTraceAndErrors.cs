@@ -366,12 +366,12 @@ namespace MelriDor
                 _communicationTrace.Snapshot,
                 Math.Clamp(preferences.ResponseTimeoutMilliseconds, 200, 5000),
                 Math.Clamp(preferences.MinimumRequestGapMilliseconds, 2, 100),
-                Conncet_Button || DisconnectInProgress || _port != null,
+                _connected || DisconnectInProgress || _port != null,
                 (timeout, gap) =>
                 {
                     // The connection state is checked again when settings are applied, because it
                     // may have changed since the window opened.
-                    if (Conncet_Button || DisconnectInProgress || _port != null)
+                    if (_connected || DisconnectInProgress || _port != null)
                     {
                         throw new InvalidOperationException("Disconnect before changing communication settings.");
                     }
@@ -490,7 +490,7 @@ namespace MelriDor
                 ? ConnectionLinkState.Faulted
                 : DisconnectInProgress
                     ? ConnectionLinkState.Disconnecting
-                    : Conncet_Button
+                    : _connected
                         ? ConnectionLinkState.Connected
                         : ConnectionLinkState.Offline;
             string port = Convert.ToString(cmbComPort.SelectedItem, CultureInfo.InvariantCulture);
@@ -504,7 +504,7 @@ namespace MelriDor
             });
             // While connected, the open port's actual settings replace the combo-box selections. A
             // port that is already disposed is shown as Disconnecting.
-            if (_port != null && Conncet_Button)
+            if (_port != null && _connected)
             {
                 try
                 {
@@ -528,7 +528,7 @@ namespace MelriDor
                     ? "Waiting for the shared connection to finish disconnecting."
                     : _connecting
                         ? "Detecting communication settings. You can cancel the connection attempt."
-                        : Conncet_Button
+                        : _connected
                             ? onlineDrives > 0
                                 ? onlineDrives + " of " + expectedDrives + " drives responding · " + CommunicationStatusText.Text
                                 : "Port open · waiting for a validated drive response"
@@ -706,7 +706,7 @@ namespace MelriDor
             // issuing requests. Each cancel and the timer disposal have their own try blocks, so
             // one failure does not skip the rest.
             _blockedByApplicationError = true;
-            Conncet_Button = false;
+            _connected = false;
             Interlocked.Increment(ref _connectionGeneration);
             try
             {

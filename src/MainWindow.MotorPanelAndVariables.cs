@@ -191,7 +191,7 @@ namespace MelriDor
 
             // The tests run in priority order, and only the first that matches sets the tooltip.
             // With no connection that message wins, whatever the command source is.
-            if (!Conncet_Button)
+            if (!_connected)
             {
                 StartButton.ToolTip = "Connect to the drive before using motor control.";
             }

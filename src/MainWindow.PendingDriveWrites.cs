@@ -58,9 +58,9 @@ namespace MelriDor
             FleetOverview.IsConfigurationEnabled = !_blockedByApplicationError && !_connecting && !DisconnectInProgress && !_driveCommandBusy && !_closing;
             FleetOverview.IsConnectionActionEnabled = !_blockedByApplicationError && !_connecting && !DisconnectInProgress && !_closing;
             FleetConfigureButton.IsEnabled = FleetOverview.IsConfigurationEnabled;
-            // The model can only be changed while configuration is allowed, Conncet_Button is
+            // The model can only be changed while configuration is allowed, _connected is
             // false and nothing is recording.
-            FleetOverview.IsModelSelectionEnabled = FleetOverview.IsConfigurationEnabled && !Conncet_Button && !HasActiveRecordings;
+            FleetOverview.IsModelSelectionEnabled = FleetOverview.IsConfigurationEnabled && !_connected && !HasActiveRecordings;
             UpdatePmsmAvailability();
             UpdateConfigurableAvailability();
             DriveSetpointsFields.IsEnabled = read;
@@ -132,12 +132,12 @@ namespace MelriDor
         }
 
         /// <summary>
-        /// Editing needs the app to be unblocked and not closing, Conncet_Button set, no disconnect
+        /// Editing needs the app to be unblocked and not closing, _connected set, no disconnect
         /// running, and a live cancellation source. The flush dereferences that source's token
         /// without a null check.
         /// </summary>
         private bool CanEditConnectedDrive => !_blockedByApplicationError && !_closing
-            && Conncet_Button && !DisconnectInProgress && _connectionCancellation != null;
+            && _connected && !DisconnectInProgress && _connectionCancellation != null;
         /// <summary>
         /// For non-configurable drives, a queued write to register 2 takes precedence over
         /// StartMotor, and any value other than 1 counts as running. Configurable drives also count

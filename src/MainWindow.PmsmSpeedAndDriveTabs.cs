@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         // Does nothing while another drive command runs, while the selected drive is not stopped,
         // or without a live connection, client and cancellation source; none of the flags set
         // below are touched on this path.
-        if (_pmsmOperation || _driveCommandBusy || !SelectedDriveIsStopped || !Conncet_Button
+        if (_pmsmOperation || _driveCommandBusy || !SelectedDriveIsStopped || !_connected
             || DisconnectInProgress || _closing || _blockedByApplicationError
             || _driveClient == null || _connectionCancellation == null)
         {

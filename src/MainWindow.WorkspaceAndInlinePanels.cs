@@ -277,13 +277,13 @@ namespace MelriDor
         private void WorkspaceOpenDashboard_Click(object sender, RoutedEventArgs e) => ShowSelectedDriveDetails();
         
         /// <summary>
-        /// True only when there is no application error, the window is not closing, Conncet_Button
+        /// True only when there is no application error, the window is not closing, _connected
         /// is true, no disconnect is in progress and the port exists and is open; a null port gives
         /// false.
         /// </summary>
         private bool AreDeviceToolsConnected
             => !_blockedByApplicationError && !_closing
-               && Conncet_Button && !DisconnectInProgress && (_port?.IsOpen ?? false);
+               && _connected && !DisconnectInProgress && (_port?.IsOpen ?? false);
 
         /// <summary>
         /// Pushes the current port, lock and connection state to every hosted service or Modbus

@@ -453,9 +453,9 @@ namespace MelriDor
             if (selected == null || _blockedByApplicationError || _closing ||
                 _driveCommandBusy || _modelSelectionActive)
                 return false;
-            // The model cannot change while Conncet_Button is set, during connecting or
+            // The model cannot change while _connected is set, during connecting or
             // disconnecting, or while recordings are active.
-            if (Conncet_Button || _connecting || DisconnectInProgress || HasActiveRecordings)
+            if (_connected || _connecting || DisconnectInProgress || HasActiveRecordings)
             {
                 ShowNotice("Disconnect and finish recording before changing the drive model.",
                     "Select drive model");
@@ -475,7 +475,7 @@ namespace MelriDor
                 if (await ShowInlinePanelAsync(dialog, "Step 1 — Select drive model") != true)
                     return false;
                 if (_closing || _blockedByApplicationError || _driveCommandBusy ||
-                    Conncet_Button || _connecting || DisconnectInProgress ||
+                    _connected || _connecting || DisconnectInProgress ||
                     HasActiveRecordings || address != _selectedSlaveAddress ||
                     selectionGeneration != _selectionGeneration)
                     return false;
@@ -599,7 +599,7 @@ namespace MelriDor
             // the random toggle stay editable offline, so drafts can be prepared, while Apply
             // needs CanEditConnectedDrive and a chosen mode.
             bool canRead = legacy && !_blockedByApplicationError && !_closing &&
-                           Conncet_Button && !DisconnectInProgress && _selectedDriveOnline &&
+                           _connected && !DisconnectInProgress && _selectedDriveOnline &&
                            !_driveCommandBusy && !_pmsmOperation;
             bool stopped = SelectedDriveIsStopped;
             PmsmReadButton.IsEnabled = canRead && stopped;
@@ -632,7 +632,7 @@ namespace MelriDor
                     "The latest selection will be applied after connection and motor stop verification.");
                 return;
             }
-            if (!Conncet_Button || DisconnectInProgress || !_selectedDriveOnline)
+            if (!_connected || DisconnectInProgress || !_selectedDriveOnline)
             {
                 PmsmStatusText.Text = dirty + (draft.Mode == null ? UiLocalization.T("Settings have not been read yet. ") : string.Empty) +
                                       UiLocalization.T("Selections are applied with Save. Connect first.");

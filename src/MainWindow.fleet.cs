@@ -37,12 +37,12 @@ public partial class MainWindow
         FleetOverview.DriveSelected += address => SelectDrive(address, showDetails: true);
         FleetOverview.ConfigureRequested += async (_, _) => await ConfigureFleetAsync();
         FleetOverview.ModelSelectionRequested += async (_, _) => await ChooseSelectedDriveModelAsync();
-        // Switches to the connection tab. When Conncet_Button is set it runs the start button
+        // Switches to the connection tab. When _connected is set it runs the start button
         // handler directly; otherwise it focuses the port list.
         FleetOverview.ConnectRequested += (_, _) =>
         {
             MainWorkspaceTabs.SelectedItem = ConnectionTab;
-            if (Conncet_Button)
+            if (_connected)
                 btnStart_Click(btnStart, new RoutedEventArgs());
             else cmbComPort.Focus();
         };
@@ -141,7 +141,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Editing is allowed only when Conncet_Button is not set and no recording is active; otherwise
+    /// Editing is allowed only when _connected is not set and no recording is active; otherwise
     /// the window opens with allowEdit false. After the panel closes, every condition is checked
     /// again because state can change while it is open. The result is saved before it is adopted,
     /// so a failed save leaves the current configuration in use.
@@ -149,10 +149,10 @@ public partial class MainWindow
     private async Task ConfigureFleetAsync()
     {
         if (_blockedByApplicationError || _connecting || DisconnectInProgress || _driveCommandBusy || _closing) return;
-        bool allowEdit = !Conncet_Button && !HasActiveRecordings;
+        bool allowEdit = !_connected && !HasActiveRecordings;
         var window = new FleetConfigurationWindow(_fleetConfiguration, FleetOverview.Drives, allowEdit) { Owner = this };
         bool? result = await ShowInlinePanelAsync(window, "Manage drives");
-        if (result != true || !allowEdit || Conncet_Button || _connecting || DisconnectInProgress
+        if (result != true || !allowEdit || _connected || _connecting || DisconnectInProgress
             || HasActiveRecordings || _closing || _blockedByApplicationError || window.Result is null)
             return;
         try { window.Result.Save(); }
@@ -302,7 +302,7 @@ public partial class MainWindow
         RefreshDriveModelPanel();
         RestoreSetpointDrafts();
         SetMonitoredVariableValuesUnavailable();
-        SetCommunicationLed(false, Conncet_Button ? "WAITING" : "OFFLINE");
+        SetCommunicationLed(false, _connected ? "WAITING" : "OFFLINE");
         UpdateStartButtonVisual();
         UpdateFleetCommandAvailability();
     }
@@ -448,7 +448,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Skips the tick when its generation is out of date, Conncet_Button is not set, or another
+    /// Skips the tick when its generation is out of date, _connected is not set, or another
     /// poll still holds _pollActive. CompareExchange claims that slot, and only the claimant
     /// releases it. Cancellation is ignored only while closing, disconnecting or blocked by an
     /// error. All other non-fatal exceptions are reported here, since nothing awaits this async
@@ -460,7 +460,7 @@ public partial class MainWindow
         try
         {
             if (_blockedByApplicationError || state is not int generation
-                || generation != Volatile.Read(in _connectionGeneration) || !Conncet_Button
+                || generation != Volatile.Read(in _connectionGeneration) || !_connected
                 || Interlocked.CompareExchange(ref _pollActive, 1, 0) != 0)
                 return;
             ownsPollingSlot = true;
@@ -497,7 +497,7 @@ public partial class MainWindow
         try
         {
             locked = await _modbusLock.WaitAsync(0);
-            if (!locked || _blockedByApplicationError || !Conncet_Button || DisconnectInProgress
+            if (!locked || _blockedByApplicationError || !_connected || DisconnectInProgress
                 || generation != Volatile.Read(in _connectionGeneration) || _master is null || _port is null
                 || !_port.IsOpen || !schedule.TryTakeNext(DateTimeOffset.UtcNow, out address))
                 return;
@@ -565,7 +565,7 @@ public partial class MainWindow
             // address and selection still match.
             await Dispatcher.InvokeAsync(() =>
             {
-                if (_blockedByApplicationError || _closing || !Conncet_Button || generation != _connectionGeneration) return;
+                if (_blockedByApplicationError || _closing || !_connected || generation != _connectionGeneration) return;
                 if (failure is not null)
                 {
                     HandleDrivePollFailure(address, selection, consecutiveFailures);
@@ -667,7 +667,7 @@ public partial class MainWindow
     /// different client object, and false whenever polling is blocked or disconnecting.
     /// </summary>
     private bool IsCommandTargetCurrent(DriveCommandTarget target)
-        => !_blockedByApplicationError && Conncet_Button && !DisconnectInProgress
+        => !_blockedByApplicationError && _connected && !DisconnectInProgress
            && target.Generation == _connectionGeneration
            && !target.Cancellation.IsCancellationRequested
            && ReferenceEquals(target.Client, _driveClient);

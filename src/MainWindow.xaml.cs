@@ -135,7 +135,7 @@ namespace MelriDor
         private const int StartupPortDiscoveryTimeoutMilliseconds = 2500;
         private Task<bool>? _startupPortDiscoveryTask;
         private bool Intial_Set;
-        private volatile bool Conncet_Button;
+        private volatile bool _connected;
         private bool PauseFlag;
         private bool StartMotor;
         private bool dispatcherTimerON;
