@@ -293,11 +293,11 @@ namespace MelriDor
                 // both sides of it.
                 var start = new[]
                 {
-                    (Address: (ushort)3, Value: (ushort)(accTime * 10.0)),
-                    (Address: (ushort)4, Value: (ushort)(decTime * 10.0)),
-                    (Address: (ushort)1, Value: freqValue),
-                    (Address: (ushort)2, Value: direction),
-                    (Address: (ushort)1, Value: freqValue)
+                    (Address: CfLinkRegisters.AccelerationTime, Value: (ushort)(accTime * 10.0)),
+                    (Address: CfLinkRegisters.DecelerationTime, Value: (ushort)(decTime * 10.0)),
+                    (Address: CfLinkRegisters.TargetFrequency, Value: freqValue),
+                    (Address: CfLinkRegisters.RunStop, Value: direction),
+                    (Address: CfLinkRegisters.TargetFrequency, Value: freqValue)
                 };
                 // A false result from the write sequence leaves the button as it was. The visual
                 // is redrawn only after the writes succeed.
@@ -310,7 +310,7 @@ namespace MelriDor
             }
             else
             {
-                var stop = new[] { (Address: (ushort)2, Value: (ushort)1) };
+                var stop = new[] { (Address: CfLinkRegisters.RunStop, Value: (ushort)1) };
                 if (!await ExecuteDriveWritesAsync(stop))
                 {
                     return;
@@ -343,7 +343,7 @@ namespace MelriDor
             // (forward). If it is stopped, the choice is only stored for the next start.
             if (!SelectedDriveIsConfigurable && EffectiveRunning && CanRequestMotorCommand)
             {
-                var direction = new[] { (Address: (ushort)2, Value: (ushort)2) };
+                var direction = new[] { (Address: CfLinkRegisters.RunStop, Value: (ushort)2) };
                 await ExecuteDriveWritesAsync(direction);
             }
             UpdateFleetCommandAvailability();
@@ -367,7 +367,7 @@ namespace MelriDor
             // Same as forward, but a running plain drive gets command 4 (reverse).
             if (!SelectedDriveIsConfigurable && EffectiveRunning && CanRequestMotorCommand)
             {
-                var direction = new[] { (Address: (ushort)2, Value: (ushort)4) };
+                var direction = new[] { (Address: CfLinkRegisters.RunStop, Value: (ushort)4) };
                 await ExecuteDriveWritesAsync(direction);
             }
             UpdateFleetCommandAvailability();
@@ -426,7 +426,7 @@ namespace MelriDor
                 return;
             }
 
-            var write = new[] { (Address: (ushort)1, Value: (ushort)Math.Round(freq * 10.0, MidpointRounding.AwayFromZero)) };
+            var write = new[] { (Address: CfLinkRegisters.TargetFrequency, Value: (ushort)Math.Round(freq * 10.0, MidpointRounding.AwayFromZero)) };
             await ExecuteDriveWritesAsync(write);
         }
 
@@ -441,7 +441,7 @@ namespace MelriDor
                 return;
             }
 
-            var write = new[] { (Address: (ushort)3, Value: (ushort)(accTime * 10.0)) };
+            var write = new[] { (Address: CfLinkRegisters.AccelerationTime, Value: (ushort)(accTime * 10.0)) };
             await ExecuteDriveWritesAsync(write);
         }
 
@@ -455,7 +455,7 @@ namespace MelriDor
                 return;
             }
 
-            var write = new[] { (Address: (ushort)4, Value: (ushort)(decTime * 10.0)) };
+            var write = new[] { (Address: CfLinkRegisters.DecelerationTime, Value: (ushort)(decTime * 10.0)) };
             await ExecuteDriveWritesAsync(write);
         }
 
