@@ -696,7 +696,7 @@ namespace MelriDor
             if (!Dispatcher.CheckAccess())
             {
                 Dispatcher.BeginInvoke(
-                    (Action)(() => UpdateMonitoredVariableValues(currentValues)));
+                    () => UpdateMonitoredVariableValues(currentValues));
                 return;
             }
 
@@ -725,7 +725,7 @@ namespace MelriDor
         {
             if (!Dispatcher.CheckAccess())
             {
-                Dispatcher.BeginInvoke((Action)SetMonitoredVariableValuesUnavailable);
+                Dispatcher.BeginInvoke(SetMonitoredVariableValuesUnavailable);
                 return;
             }
 

@@ -613,7 +613,7 @@ namespace MelriDor.Localization
                     _originalFlow = frameworkElement.FlowDirection;
                     // The local value, or UnsetValue, tells RestoreFlow whether to clear
                     // FlowDirection back to inheritance or to set it explicitly.
-                    _originalFlowLocalValue = ((DependencyObject)frameworkElement).ReadLocalValue(FrameworkElement.FlowDirectionProperty);
+                    _originalFlowLocalValue = frameworkElement.ReadLocalValue(FrameworkElement.FlowDirectionProperty);
                     _originalLanguage = frameworkElement.Language;
                     _originalHorizontalAlignment = frameworkElement.HorizontalAlignment;
                 }

@@ -193,7 +193,7 @@ namespace MelriDor.Recording {
             var fields = new List<string> {
                 Utc(sample.SampledAt), Number((sample.SampledAt - firstSampleAt).TotalMilliseconds), IntervalMilliseconds.ToString(CultureInfo.InvariantCulture),
                 _address.ToString(CultureInfo.InvariantCulture), _driveName, Number(sample.TargetFrequency),
-                ((ushort)sample.CommandSource).ToString(CultureInfo.InvariantCulture), Number(sample.AccelerationTime),
+                sample.CommandSource.ToString(CultureInfo.InvariantCulture), Number(sample.AccelerationTime),
                 Number(sample.DecelerationTime), Number(sample.Current), Number(sample.Frequency), Number(sample.OutputVoltage),
                 Number(sample.DcBusVoltage), Number(sample.Temperature), "0x" + sample.FaultCode.ToString("X4", CultureInfo.InvariantCulture),
                 DriveFaultCatalog.GetName(sample.FaultCode), sample.ReportedRunning is null ? "" : sample.ReportedRunning.Value ? "true" : "false",
